@@ -681,19 +681,19 @@ namespace CloudPrinter
             request.Headers["Origin"] = origin;
             request.Referer = origin;
             request.UserAgent = "CloudPrinter/" + Program.EXEVERSION;
-            if (requestBody != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(requestBody);
-                using (var stream = request.GetRequestStream())
-                {
-                    stream.Write(data, 0, data.Length);
-                    stream.Close();
-                }
-            }
             var encoding = Encoding.GetEncoding("utf-8");
             string xNotify = null;
             try
             {
+                if (requestBody != null)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(requestBody);
+                    using (var stream = request.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                        stream.Close();
+                    }
+                }
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
                     xNotify = response.Headers["x-notifytime"];

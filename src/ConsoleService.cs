@@ -615,17 +615,18 @@ namespace CloudPrinter
         {
             string templateContent = null;
             string fileName = path.Replace('\\', '/').Split('/').Last();
+            string reportUrl = Environment.GetEnvironmentVariable("CLOUDPRINTER_REPORTURL") ?? "https://report.printcloud.example";
             using (WebClient wc = new WebClient())
             {
                 try
                 {
-                    templateContent = wc.DownloadString("https://report.printcloud.example/Reports/" + Instance.hotelid.ToString() + "/" + fileName);
+                    templateContent = wc.DownloadString(reportUrl + "/Reports/" + Instance.hotelid.ToString() + "/" + fileName);
                 }
                 catch
                 {
                     try
                     {
-                        templateContent = wc.DownloadString("https://report.printcloud.example/Reports/" + fileName);
+                        templateContent = wc.DownloadString(reportUrl + "/Reports/" + fileName);
                     }
                     catch
                     {
@@ -850,7 +851,7 @@ namespace CloudPrinter
 
                 log(ServiceDepIDS + " Id li departmanlar taranacak...");
                 ServiceDepIDS = ServiceDepIDS.Replace(",", "&deps=");
-                ws = new WebSocket("wss://posws.printcloud.example/check-notification?hotelid=" + tenantText + "&deps=" + ServiceDepIDS);
+                ws = new WebSocket((Environment.GetEnvironmentVariable("CLOUDPRINTER_WSURL") ?? "wss://posws.printcloud.example") + "/check-notification?hotelid=" + tenantText + "&deps=" + ServiceDepIDS);
                 ws.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
                 ws.OnMessage += Ws_OnMessage;
                 ws.OnClose += Ws_OnClose;

@@ -325,6 +325,8 @@ namespace CloudPrinter
                                     {
                                         string printername = (printerIndexes == -1) ? (string)MyDepartment["POSINVOICEPRINTER"] :
                                             (printerIndexes == 0) ? ((string)checkMaster[0]["CHECKPRINTER_SPOOLERNAME"] ?? (string)MyDepartment["POSCHECKPRINTER"]) : (string)MyDepartment["POSORDERPRINTER" + printerIndexes.ToString()];
+                                        if (string.IsNullOrEmpty(printername))
+                                            continue;
                                         string customprinttext = (string)checkMaster[0]["CUSTOMPRINTTEXT"];
                                         if (!string.IsNullOrEmpty(customprinttext))
                                         {
@@ -336,8 +338,6 @@ namespace CloudPrinter
                                         }
                                         else
                                         {
-                                            if (string.IsNullOrEmpty(printername))
-                                                continue;
                                             if (!printers.Contains(printername))
                                             {
                                                 log("Printer name (" + printername + ") was not defined in this operating system");

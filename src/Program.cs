@@ -13,7 +13,6 @@ namespace CloudPrinter
 
         static void Main(string[] args)
         {
-            STARTTIME = DateTime.Now;
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopProgram = true; };
             ConsoleService service = ConsoleService.Instance;
             service.ReadCredentialsFromFile();

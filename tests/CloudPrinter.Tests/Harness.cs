@@ -40,6 +40,12 @@ namespace CloudPrinter.Tests
         public static void Start(Action<JObject> changeSeed = null)
         {
             Stop();
+            try
+            {
+                Checks();
+                throw new InvalidOperationException(Url + " is taken: stop the CloudServer running there");
+            }
+            catch (WebException) { }
             JObject seed = JObject.Parse(File.ReadAllText(Path.Combine(Bin, "seed.json")));
             changeSeed?.Invoke(seed);
             string seedPath = Path.Combine(Path.GetTempPath(), "cloudprinter-seed.json");

@@ -106,11 +106,11 @@ namespace CloudPrinter
                             String xResult = getItems();
                             if (xResult?.IndexOf(C_FISCOUNTER) > 0)
                             {
-                                int _w = xResult.GetHashCode();
-                                if (_w != last)
+                                int hash = xResult.GetHashCode();
+                                if (hash != last)
                                 {
                                     itemsQueue.Enqueue(xResult);
-                                    last = _w;
+                                    last = hash;
                                 }
                             }
                         }
@@ -131,9 +131,9 @@ namespace CloudPrinter
             for (int i = 0; i < PrinterSettings.InstalledPrinters.Count; i++)
             {
                 string printerName = PrinterSettings.InstalledPrinters[i];
-                JObject _obj = new JObject();
-                _obj["name"] = printerName;
-                printersJArray.Add(_obj);
+                JObject printerObject = new JObject();
+                printerObject["name"] = printerName;
+                printersJArray.Add(printerObject);
                 printers.Add(printerName);
             }
 
@@ -161,20 +161,20 @@ namespace CloudPrinter
                 if (File.ReadAllLines(p).Length > 0)
                     CREDENTIALSPATH = p;
             }
-            catch (Exception _r) { }
+            catch (Exception) { }
 
 
             if (File.Exists(CREDENTIALSPATH))
             {
-                string[] _c = File.ReadAllText(CREDENTIALSPATH).Split('\n');
-                tenantText = (_c.FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
-                userText = (_c.Skip(1).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
-                passwordText = (_c.Skip(2).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
+                string[] credentialLines = File.ReadAllText(CREDENTIALSPATH).Split('\n');
+                tenantText = (credentialLines.FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
+                userText = (credentialLines.Skip(1).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
+                passwordText = (credentialLines.Skip(2).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
                 if (passwordText.Length > 0) if (passwordText.ToCharArray()[0] == '©') passwordText = Decrypt(passwordText.Substring(1));
-                ENDPOINTURL = (_c.Skip(3).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
+                ENDPOINTURL = (credentialLines.Skip(3).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
                 if (string.IsNullOrEmpty(ENDPOINTURL))
                     ENDPOINTURL = "https://cloudprinter.printcloud.example";
-                DOSPRINT = (_c.Skip(4).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
+                DOSPRINT = (credentialLines.Skip(4).FirstOrDefault() ?? "").Replace("\n", "").Replace("\r", "").Replace(" ", "");
                 if (DOSPRINT == "DOSPRINT")
                 {
                     log("****DOSPRINT Aktif****");
@@ -321,10 +321,10 @@ namespace CloudPrinter
 
                                 try
                                 {
-                                    for (int printerIndexes = -1; printerIndexes <= maxORDERPRINTER; printerIndexes++)
+                                    for (int printerIndex = -1; printerIndex <= maxORDERPRINTER; printerIndex++)
                                     {
-                                        string printername = (printerIndexes == -1) ? (string)MyDepartment["POSINVOICEPRINTER"] :
-                                            (printerIndexes == 0) ? ((string)checkMaster[0]["CHECKPRINTER_SPOOLERNAME"] ?? (string)MyDepartment["POSCHECKPRINTER"]) : (string)MyDepartment["POSORDERPRINTER" + printerIndexes.ToString()];
+                                        string printername = (printerIndex == -1) ? (string)MyDepartment["POSINVOICEPRINTER"] :
+                                            (printerIndex == 0) ? ((string)checkMaster[0]["CHECKPRINTER_SPOOLERNAME"] ?? (string)MyDepartment["POSCHECKPRINTER"]) : (string)MyDepartment["POSORDERPRINTER" + printerIndex.ToString()];
                                         if (string.IsNullOrEmpty(printername))
                                             continue;
                                         string customprinttext = (string)checkMaster[0]["CUSTOMPRINTTEXT"];
@@ -343,9 +343,9 @@ namespace CloudPrinter
                                                 log("Printer name (" + printername + ") was not defined in this operating system");
                                                 continue;
                                             }
-                                            if (printerIndexes == -1 && (bool?)checkMaster[0][C_FATURAKES] != true)
+                                            if (printerIndex == -1 && (bool?)checkMaster[0][C_FATURAKES] != true)
                                                 continue;
-                                            if (printerIndexes == 0 && (int?)checkMaster[0][C_DIRTY] != 0)
+                                            if (printerIndex == 0 && (int?)checkMaster[0][C_DIRTY] != 0)
                                                 continue;
                                             JArray detailOrders = new JArray();
                                             for (int i3 = 0; i3 < items[1].Count(); i3++)
@@ -353,7 +353,7 @@ namespace CloudPrinter
                                                 {
                                                     var itemDetail = items[1][i3];
 
-                                                    if (printerIndexes == 0 && (int?)checkMaster[0]["PERSONNO"] != null && (int?)itemDetail["PERSONNO"]
+                                                    if (printerIndex == 0 && (int?)checkMaster[0]["PERSONNO"] != null && (int?)itemDetail["PERSONNO"]
                                                        != (int?)checkMaster[0]["PERSONNO"]) continue;
 
                                                     string hyeri = (string)itemDetail[C_HYERI];
@@ -364,9 +364,9 @@ namespace CloudPrinter
                                                         hyeri = "1";
                                                         hyeriOptions = new string[] { "1" };
                                                     }
-                                                    if (printerIndexes == -1 || printerIndexes == 0)
+                                                    if (printerIndex == -1 || printerIndex == 0)
                                                         detailOrders.Add(itemDetail);
-                                                    else if (hyeriOptions.Contains(printerIndexes.ToString()) && (bool?)itemDetail[C_GONDERILDI] != true)
+                                                    else if (hyeriOptions.Contains(printerIndex.ToString()) && (bool?)itemDetail[C_GONDERILDI] != true)
                                                         detailOrders.Add(itemDetail);
                                                 }
 
@@ -381,19 +381,19 @@ namespace CloudPrinter
 
                                             if (paymentDetails.Count < 1)
                                                 paymentDetails.Add(JObject.Parse(@"{ ""CHECKID"": 1, ""PAYMENT_DEPARTMENTNAME"":"""",""PAYMENT_CURCODE"":"""",""CURRENCYRATE"":1.0,""PAYMENT"":0.00,""PAYMENT_LOCAL"":0.00 }"));
-                                            JObject _j = new JObject();
-                                            _j["dataset1"] = checkMaster;
-                                            _j["dataset2"] = detailOrders;
-                                            _j["dataset3"] = paymentDetails;
-                                            _j["dataset4"] = new JArray();
-                                            _j["dataset5"] = new JArray();
-                                            _j["dataset6"] = new JArray();
-                                            _j["dataset7"] = new JArray();
-                                            if (printerIndexes == -1)
+                                            JObject datasets = new JObject();
+                                            datasets["dataset1"] = checkMaster;
+                                            datasets["dataset2"] = detailOrders;
+                                            datasets["dataset3"] = paymentDetails;
+                                            datasets["dataset4"] = new JArray();
+                                            datasets["dataset5"] = new JArray();
+                                            datasets["dataset6"] = new JArray();
+                                            datasets["dataset7"] = new JArray();
+                                            if (printerIndex == -1)
                                             {
-                                                _j["dataset5"] = JArray.Parse((string)checkMaster[0]["JSON_INVOICE"]);
-                                                _j["dataset6"] = JArray.Parse((string)checkMaster[0]["JSON_INVOICELINE"]);
-                                                _j["dataset7"] = JArray.Parse((string)checkMaster[0]["JSON_INVOICEVATGROUP"]);
+                                                datasets["dataset5"] = JArray.Parse((string)checkMaster[0]["JSON_INVOICE"]);
+                                                datasets["dataset6"] = JArray.Parse((string)checkMaster[0]["JSON_INVOICELINE"]);
+                                                datasets["dataset7"] = JArray.Parse((string)checkMaster[0]["JSON_INVOICEVATGROUP"]);
                                             } 
                                             if (tenancyObject==null)
                                             {
@@ -401,14 +401,14 @@ namespace CloudPrinter
                                                 tenancyObject["HOTELID"] = 1;
                                                 
                                             }
-                                            ((JArray)_j["dataset4"]).Add(tenancyObject);
+                                            ((JArray)datasets["dataset4"]).Add(tenancyObject);
 
                                             List<string> floatColumns = new List<string>();
                                             for (int datasetIndex = 2; datasetIndex <= 3; datasetIndex++)
-                                                if (_j["dataset" + datasetIndex.ToString()] != null)
-                                                    for (int rowIndex = 0; rowIndex < _j["dataset" + datasetIndex.ToString()].Count(); rowIndex++)
+                                                if (datasets["dataset" + datasetIndex.ToString()] != null)
+                                                    for (int rowIndex = 0; rowIndex < datasets["dataset" + datasetIndex.ToString()].Count(); rowIndex++)
                                                     {
-                                                        JToken row = _j["dataset" + datasetIndex.ToString()][rowIndex];
+                                                        JToken row = datasets["dataset" + datasetIndex.ToString()][rowIndex];
                                                         foreach (JProperty property in row)
                                                         {
                                                             if (property.Name == C_ADET)
@@ -418,25 +418,25 @@ namespace CloudPrinter
                                                         }
                                                     }
 
-                                            for (int rowIndex = 0; rowIndex < _j["dataset2"].Count(); rowIndex++)
+                                            for (int rowIndex = 0; rowIndex < datasets["dataset2"].Count(); rowIndex++)
                                                 foreach (string column in floatColumns)
                                                 {
-                                                    JToken value = _j["dataset2"][rowIndex][column];
+                                                    JToken value = datasets["dataset2"][rowIndex][column];
                                                     if (value != null && value.Type == JTokenType.Integer)
-                                                        _j["dataset2"][rowIndex][column] = 1e-13 + (int)_j["dataset2"][rowIndex][column];
+                                                        datasets["dataset2"][rowIndex][column] = 1e-13 + (int)datasets["dataset2"][rowIndex][column];
                                                 }
 
-                                            for (int rowIndex = 0; rowIndex < _j["dataset3"].Count(); rowIndex++)
+                                            for (int rowIndex = 0; rowIndex < datasets["dataset3"].Count(); rowIndex++)
                                                 foreach (string column in floatColumns)
                                                 {
-                                                    JToken value = _j["dataset3"][rowIndex][column];
+                                                    JToken value = datasets["dataset3"][rowIndex][column];
                                                     if (value != null && value.Type == JTokenType.Integer)
-                                                        _j["dataset3"][rowIndex][column] = 1e-13 + (int)_j["dataset3"][rowIndex][column];
+                                                        datasets["dataset3"][rowIndex][column] = 1e-13 + (int)datasets["dataset3"][rowIndex][column];
                                                 }
 
-                                            string _c2 = Newtonsoft.Json.JsonConvert.SerializeObject(_j, new Newtonsoft.Json.JsonSerializerSettings { NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore });
+                                            string datasetsJson = Newtonsoft.Json.JsonConvert.SerializeObject(datasets, new Newtonsoft.Json.JsonSerializerSettings { NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore });
                                             Config.ReportSettings.ShowProgress = false;
-                                            using (DataSet ds = Newtonsoft.Json.JsonConvert.DeserializeObject<DataSet>(_c2))
+                                            using (DataSet ds = Newtonsoft.Json.JsonConvert.DeserializeObject<DataSet>(datasetsJson))
                                             using (DataTable dt1 = ds.Tables["dataset1"])
                                             using (DataTable dt2 = ds.Tables["dataset2"])
                                             using (DataTable dt3 = ds.Tables["dataset3"])
@@ -447,14 +447,14 @@ namespace CloudPrinter
                                                 using (Report PosCheck = new Report())
                                                 {
 
-                                                    bool DOSMODEL = (bool)checkMaster[0]["DOSMODE"];
+                                                    bool DOSMODE = (bool)checkMaster[0]["DOSMODE"];
                                                     var checkPrinterType = (int?)checkMaster[0]["POS_CHECKPRINTER_TYPE"];
-                                                    PosCheck.Load((printerIndexes != -1 && printerIndexes != 0) ? FRX_ORDER_PATH : (printerIndexes == 0 ? (checkPrinterType == null ? FRX_CHECK_PATH : checkPrinterType == 3 ? FRX_CHECK_A43C_PATH : checkPrinterType == 2 ? FRX_CHECK_SLIP_PATH : checkPrinterType == 1 ? FRX_CHECK_ROLL_PATH : "unknown.frx") : FRX_INVOICE_PATH));
+                                                    PosCheck.Load((printerIndex != -1 && printerIndex != 0) ? FRX_ORDER_PATH : (printerIndex == 0 ? (checkPrinterType == null ? FRX_CHECK_PATH : checkPrinterType == 3 ? FRX_CHECK_A43C_PATH : checkPrinterType == 2 ? FRX_CHECK_SLIP_PATH : checkPrinterType == 1 ? FRX_CHECK_ROLL_PATH : "unknown.frx") : FRX_INVOICE_PATH));
                                                     PosCheck.RegisterData(dt1, "master");
                                                     PosCheck.RegisterData(dt2, "detail");
                                                     PosCheck.RegisterData(dt3, "payments");
                                                     PosCheck.RegisterData(dt4, "tenant");
-                                                    if (printerIndexes == -1)
+                                                    if (printerIndex == -1)
                                                     {
                                                         PosCheck.RegisterData(dt5, "invoice");
                                                         PosCheck.RegisterData(dt6, "invoice_detail");
@@ -463,14 +463,14 @@ namespace CloudPrinter
                                                     PosCheck.AutoFillDataSet = true;
                                                     PosCheck.Prepare();
 
-                                                    if (DOSPRINT == "DOSPRINT" | DOSMODEL)
+                                                    if (DOSPRINT == "DOSPRINT" | DOSMODE)
                                                     {
                                                         using (MemoryStream ms = new MemoryStream())
                                                         {
                                                             ms.Position = 0;
                                                             ms.Flush();
-                                                            TextExport csvExport = new TextExport();
-                                                            PosCheck.Export(csvExport, ms);
+                                                            TextExport textExport = new TextExport();
+                                                            PosCheck.Export(textExport, ms);
                                                             log("DOS PRINT MemoryStream hazır");
                                                             TextExportPrint.PrintStream(printername, "ADISYON FIS", 1, ms);
                                                             ms.Close();
@@ -508,8 +508,8 @@ namespace CloudPrinter
                 SearchPrint = false;
             }
 
-            int i32 = int.Parse(DateTime.Now.ToString("ss"));
-            if (i32 % 30 == 0)
+            int second = int.Parse(DateTime.Now.ToString("ss"));
+            if (second % 30 == 0)
             {
 
                 if (!ws.Ping())
@@ -590,21 +590,21 @@ namespace CloudPrinter
         {
             if ((logs??"").Length > 100000) logs = "";
             if (logs == null) logs = "";
-            string en = "(" + DateTime.Now.ToString("HH:mm:ss") + ") " + log;
+            string entry = "(" + DateTime.Now.ToString("HH:mm:ss") + ") " + log;
             if (logs.EndsWith(log))
             {
                 var _logs = logs.Split('\n');
-                _logs[_logs.Length - 1] = en;
+                _logs[_logs.Length - 1] = entry;
                 logs = String.Join("\n", _logs);
             }
             else
             {
-                logs = logs + "\n" + en;
+                logs = logs + "\n" + entry;
             }
             try
             {
-                string _p = Assembly.GetExecutingAssembly().Location + ".log.txt";
-                File.WriteAllText(_p, logs);
+                string logPath = Assembly.GetExecutingAssembly().Location + ".log.txt";
+                File.WriteAllText(logPath, logs);
             }
             catch { }
 

@@ -546,8 +546,7 @@ namespace CloudPrinter
                 if (deps == null) { return; }
                 if (deps.Count == 0) { return; }
                 departments = (JArray)deps["ResultSets"][0];
-                int depcount = departments.Count();
-                log(depcount.ToString() + " departments loaded");
+                log(departments.Count().ToString() + " departments loaded");
             }
             catch (Exception _exc)
             {
@@ -682,7 +681,6 @@ namespace CloudPrinter
             request.Headers["Origin"] = origin;
             request.Referer = origin;
             request.UserAgent = "CloudPrinter/" + Program.EXEVERSION;
-            var encoding = Encoding.GetEncoding("utf-8");
             string xNotify = null;
             try
             {
@@ -698,7 +696,7 @@ namespace CloudPrinter
                 using (var response = (HttpWebResponse)request.GetResponse())
                 {
                     xNotify = response.Headers["x-notifytime"];
-                    using (var streamReader = new StreamReader(response.GetResponseStream(), encoding))
+                    using (var streamReader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                     {
                         responseText = streamReader.ReadToEnd();
                     }
@@ -908,8 +906,7 @@ namespace CloudPrinter
                 SearchPrint = true;
             }
 
-            JArray detailOrders = new JArray();
-            detailOrders = (JArray)data["req"]["DATA"]["DETAILS"];
+            JArray detailOrders = (JArray)data["req"]["DATA"]["DETAILS"];
             if (detailOrders.Count > 0)
             {
                 log("SİPARİŞ YAZDIRILACAK");

@@ -330,11 +330,13 @@ namespace CloudPrinter
                                         string customprinttext = (string)checkMaster[0]["CUSTOMPRINTTEXT"];
                                         if (!string.IsNullOrEmpty(customprinttext))
                                         {
+                                            if (printerIndex != 0)
+                                                continue;
                                             using (PrintHelper printer = new PrintHelper(printername, customprinttext))
                                             {
                                                 printer.Print();
                                             }
-                                            markAsPrinted(loginToken, (string)checkMaster[0][C_FISCOUNTER]);
+                                            printed = true;
                                         }
                                         else
                                         {

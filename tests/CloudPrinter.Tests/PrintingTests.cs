@@ -103,16 +103,15 @@ namespace CloudPrinter.Tests
         }
 
         [Fact]
-        public void CustomPrintTextIsPrintedAsGivenAndMarkedPrinted()
+        public void CustomPrintTextIsPrintedOnceOnTheCheckPrinterAndMarkedPrinted()
         {
             int id = Cloud.PostCheck("{'master':{'DEPID':1,'DIRTY':0,'DOSMODE':false,'CUSTOMPRINTTEXT':'Table 5 is waiting'},'details':[]}");
-            for (int i = 0; i < 300 && !IsPrinted(id); i++)
-                System.Threading.Thread.Sleep(100);
+            client.WaitFor("Printed ID:" + id);
             var printed = Cloud.Printouts();
 
             Assert.True(IsPrinted(id));
             Assert.Contains("Table 5 is waiting", printed["Cashier"]);
-            Assert.Contains("Table 5 is waiting", printed["Kitchen"]);
+            Assert.DoesNotContain("Table 5 is waiting", printed["Kitchen"] + printed["Bar"] + printed["Invoice"]);
             Assert.DoesNotContain("Settings to access printer", client.Log);
         }
 

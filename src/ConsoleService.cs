@@ -221,6 +221,8 @@ namespace CloudPrinter
                 log("PosOrder.frx download failed !!");
 
             cacheDepartments();
+            if (departments == null)
+                throw new Exception("Departments could not be loaded");
             if (ws == null || !ws.IsAlive)
             {
                 wsConnect();

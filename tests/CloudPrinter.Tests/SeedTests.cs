@@ -44,6 +44,20 @@ namespace CloudPrinter.Tests
         }
 
         [Fact]
+        public void DepartmentsThatFailToLoadAtStartAreLoadedAgainAndTheirChecksPrinted()
+        {
+            Cloud.Start(seed => seed.Remove("Departments"));
+            using (Client client = new Client(StartTests.Credentials))
+            {
+                client.WaitFor("GetDepartments>");
+                Cloud.Start();
+                client.WaitFor("WS bağlantı Açıldı");
+                int id = Cloud.PostCheck("{'master':{'DEPID':1,'DIRTY':0,'DOSMODE':false},'details':[{'PRODUCTNAME':'Manti','ADET':1}]}");
+                client.WaitFor("Printed ID:" + id);
+            }
+        }
+
+        [Fact]
         public void DosPrintOnLineFivePrintsEveryReportAsText()
         {
             Cloud.Start();

@@ -513,7 +513,7 @@ namespace CloudPrinter
             }
 
             int second = int.Parse(DateTime.Now.ToString("ss"));
-            if (second % 30 == 0)
+            if (second % 30 == 0 && ws != null)
             {
 
                 if (!ws.Ping())

@@ -58,6 +58,19 @@ namespace CloudPrinter.Tests
         }
 
         [Fact]
+        public void WithNoPrinterServiceDepartmentTheHalfMinutePingIsSkipped()
+        {
+            Cloud.Start(seed => { foreach (JObject dep in seed["Departments"]) dep["PRINTERSERVICEACTIVE"] = false; });
+            using (Client client = new Client(StartTests.Credentials))
+            {
+                client.WaitFor("Taranacak departman yok.");
+                System.Threading.Thread.Sleep((32 - DateTime.Now.Second % 30) * 1000);
+
+                Assert.DoesNotContain("Object reference", client.Log);
+            }
+        }
+
+        [Fact]
         public void DosPrintOnLineFivePrintsEveryReportAsText()
         {
             Cloud.Start();

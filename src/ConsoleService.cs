@@ -594,7 +594,7 @@ namespace CloudPrinter
             if ((logs??"").Length > 100000) logs = "";
             if (logs == null) logs = "";
             string entry = "(" + DateTime.Now.ToString("HH:mm:ss") + ") " + log;
-            if (logs.EndsWith(log))
+            if (log != null && logs.EndsWith(log))
             {
                 var _logs = logs.Split('\n');
                 _logs[_logs.Length - 1] = entry;
